@@ -13,7 +13,7 @@ namespace Intel.checksum
         public static int CalculateSingleFileChecksum(string filename, bool verbouse, CmdLine.EChecksumMethod method)
         {
             int iReturnCode = 0;
-            filename = filename.Replace('/', '\\');
+            filename = filename.Replace('/', Path.DirectorySeparatorChar);
             if (File.Exists(filename))
             {
                 string strCheckSum = string.Empty;
@@ -56,8 +56,8 @@ namespace Intel.checksum
         public int CalculateMultiFileChecksum(string filename, string output, int threads, bool verbouse, CmdLine.EChecksumMethod method)
         {
             int iReturnCode = 0;
-            filename = filename.Replace('/', '\\');
-            output = output.Replace('/', '\\');
+            filename = filename.Replace('/', Path.DirectorySeparatorChar);
+            output = output.Replace('/', Path.DirectorySeparatorChar);
             if (File.Exists(filename))
             {
                 if (output != "")
@@ -358,7 +358,7 @@ namespace Intel.checksum
                 {
                     FileListItem fliItem = _fileList[i];
 
-                    string strDestinationFilename = fliItem.Filename.Replace('/', '\\');
+                    string strDestinationFilename = fliItem.Filename.Replace('/', Path.DirectorySeparatorChar);
 
                     switch (_method)
                     {

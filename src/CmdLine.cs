@@ -274,7 +274,7 @@ namespace Intel.checksum
             {
                 retValue.Name = p.Substring(1);
             }
-            else if (p.StartsWith("/"))
+            else if (p.StartsWith("/") && System.IO.Path.DirectorySeparatorChar != '/')
             {
                 retValue.Name = p.Substring(1);
             }
