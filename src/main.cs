@@ -45,8 +45,8 @@ namespace checksum
                     iReturnCode = MakeBOMFileByPath(cmdLine.Path, cmdLine.Output, cmdLine.Verbouse);
                     break;
                 case CmdLine.EAction.Bom:
-                    CalculateCheckSum clcLC = new CalculateCheckSum();
-                    iReturnCode = clcLC.CalculateMultiFileChecksum(cmdLine.Filename, cmdLine.Output, cmdLine.Threads, cmdLine.Verbouse, cmdLine.Method);
+                    CalculateCheckSum calculateCheckSum = new CalculateCheckSum();
+                    iReturnCode = calculateCheckSum.CalculateMultiFileChecksum(cmdLine.Filename, cmdLine.Output, cmdLine.Threads, cmdLine.Verbouse, cmdLine.Method);
                     break;
             }
 
