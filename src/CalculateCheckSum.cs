@@ -101,7 +101,7 @@ namespace Intel.checksum
                         }
 
                         if (verbouse)
-                            Console.WriteLine(string.Format("Threads count: " + threads));
+                            Console.WriteLine("Threads count: " + threads);
 
                         int iLinesPerThread = linesCount / threads;
 
@@ -176,7 +176,7 @@ namespace Intel.checksum
                             if (thread.CalculationStatus == CalculationThread.Status.Fail)
                             {
                                 if (verbouse)
-                                    Console.WriteLine(string.Format("Error during Calculation checksum"));
+                                    Console.WriteLine("Error during Calculation checksum");
                                 iReturnCode = 1;
                                 break;
                             }
@@ -347,7 +347,7 @@ namespace Intel.checksum
                 catch (Exception error)
                 {
                     if (calcThread._verbouse)
-                        Console.WriteLine(string.Format("Error during Calculation checksum: ") + error.Message);
+                        Console.WriteLine("Error during Calculation checksum: " + error.Message);
                     calcThread._status = Status.Fail;
                 }
             }
